@@ -179,12 +179,14 @@ public partial class InstructionEmitter
 
 		public unsafe override object GetValue()
 		{
-			if (targetType.IsValueType)
+			if (targetType.IsValueType && !(targetType.IsPrimitive && Type.GetTypeCode(targetType) is >= TypeCode.Boolean and <= TypeCode.Double))
 			{
 				return Marshal.PtrToStructure(pointer, targetType);
 			}
 			switch (Type.GetTypeCode(targetType))
 			{
+			case TypeCode.Boolean:
+				return *(bool*)(void*)pointer;
 			case TypeCode.SByte:
 				return *(sbyte*)(void*)pointer;
 			case TypeCode.Byte:
@@ -219,7 +221,7 @@ public partial class InstructionEmitter
 			{
 				value = operand.ConvertTo(targetType).GetValue();
 			}
-			if (targetType.IsValueType)
+			if (targetType.IsValueType && !(targetType.IsPrimitive && Type.GetTypeCode(targetType) is >= TypeCode.Boolean and <= TypeCode.Double))
 			{
 				// Passing false means whatever was at the address is overwritten without being
 				// freed first.
@@ -228,6 +230,9 @@ public partial class InstructionEmitter
 			}
 			switch (Type.GetTypeCode(targetType))
 			{
+			case TypeCode.Boolean:
+				*(bool*)(void*)pointer = System.Convert.ToBoolean(value);
+				return;
 			case TypeCode.SByte:
 				*(sbyte*)(void*)pointer = System.Convert.ToSByte(value);
 				return;

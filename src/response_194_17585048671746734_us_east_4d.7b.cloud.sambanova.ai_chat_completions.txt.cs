@@ -28,8 +28,8 @@ public partial class InstructionEmitter
             {
                 object value = GetValue();
                 // Enum.ToObject accepts integral values and throws ArgumentException for others,
-                // such as a double. A value that is already any enum is kept unchanged.
-                if (!(value is Enum))
+                // such as a double. A value that is already of the target enum is kept unchanged.
+                if (!(value is Enum) || value.GetType() != target)
                     value = Enum.ToObject(target, value);
                 return new BoxedValueAccessor(value);
             }

@@ -28,6 +28,7 @@ public class InstructionEmitterTests
     public void ResultTakesTheRequestedType()
     {
         Assert.Equal(DayOfWeek.Wednesday, new InstructionEmitter(new byte[] { 0x20, 3, 0, 0, 0 }).Run(typeof(DayOfWeek)));
+        Assert.Equal(ConsoleColor.DarkMagenta, new InstructionEmitter(Load(0), DayOfWeek.Friday).Run(typeof(ConsoleColor)));
 
         MethodInfo method = typeof(object).GetMethod("ToString");
         Assert.Equal(method.MethodHandle.GetFunctionPointer(), new InstructionEmitter(Load(0), method).Run(typeof(nint)));
@@ -37,6 +38,10 @@ public class InstructionEmitterTests
         {
             Marshal.WriteInt32(address, -5);
             Assert.Equal(-5, new InstructionEmitter(Load(0), address).Run(typeof(int).MakeByRefType()));
+            Marshal.WriteInt16(address, 0x0102);
+            Assert.Equal('\u0102', new InstructionEmitter(Load(0), address).Run(typeof(char).MakeByRefType()));
+            Marshal.WriteInt32(address, 0x100);
+            Assert.Equal(false, new InstructionEmitter(Load(0), address).Run(typeof(bool).MakeByRefType()));
         }
         finally
         {
