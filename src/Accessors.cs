@@ -5,7 +5,7 @@ using System.Runtime.InteropServices;
 
 public partial class InstructionEmitter
 {
-	private sealed partial class OperandPair : Operand
+	private sealed partial class ArrayElementAccessor : Operand
 	{
 		/// <summary>
 		/// Array.SetValue only widens boxed primitives, so integral targets are first converted to
@@ -55,7 +55,7 @@ public partial class InstructionEmitter
 				value = System.Convert.ToUInt64(value);
 				break;
 			}
-			array.SetValue(value, elementCount);
+			array.SetValue(value, elementIndex);
 		}
 
 		/// <summary>
@@ -71,17 +71,17 @@ public partial class InstructionEmitter
 		/// </summary>
 		public override IntPtr AsNativeInt()
 		{
-			return Marshal.UnsafeAddrOfPinnedArrayElement(array, elementCount);
+			return Marshal.UnsafeAddrOfPinnedArrayElement(array, elementIndex);
 		}
 
-		static OperandPair()
+		static ArrayElementAccessor()
 		{
 			delegateCache = new ConcurrentDictionary<Type, ElementCache>();
 		}
 
 		public override object GetValue()
 		{
-			return array.GetValue(elementCount);
+			return array.GetValue(elementIndex);
 		}
 
 		private unsafe delegate void ElementCache(void* pointer, Array target, int index);
@@ -291,13 +291,13 @@ public partial class InstructionEmitter
 		internal unsafe delegate void PointerOperation(void* source, void* destination);
 	}
 
-	private sealed class Binding2 : Operand
+	private sealed class FieldAccessor : Operand
 	{
 		private static ConcurrentDictionary<FieldInfo, PointerAction> accessorCache;
 
 		private FieldInfo field;
 
-		private Operand accessor;
+		private Operand owner;
 
 		public override Operand Clone()
 		{
@@ -314,23 +314,23 @@ public partial class InstructionEmitter
 			{
 				value = operand.ConvertTo(field.FieldType).GetValue();
 			}
-			accessor.SetFieldValue(field, value);
+			owner.SetFieldValue(field, value);
 		}
 
 		/// <summary>
 		/// Wraps a snapshot of the field's current value, typed as the field's declared type.
 		/// </summary>
-		public override Operand CreateUnsupported()
+		public override Operand CreateSnapshot()
 		{
 			return CreateWrapper(GetValue(), field.FieldType);
 		}
 
 		public override object GetValue()
 		{
-			return accessor.GetFieldValue(field);
+			return owner.GetFieldValue(field);
 		}
 
-		static Binding2()
+		static FieldAccessor()
 		{
 			accessorCache = new ConcurrentDictionary<FieldInfo, PointerAction>();
 		}
@@ -340,16 +340,16 @@ public partial class InstructionEmitter
 		internal unsafe delegate void PointerAction(void* pointer);
 	}
 
-	private sealed class ShortValue2 : NumericValue
+	private sealed class UShortValue : NumericValue
 	{
-		private ushort boxedValue;
+		private ushort rawValue;
 
 		/// <summary>
 		/// Reinterprets the 16 bits, so 0xFFFF becomes -1.
 		/// </summary>
 		public override short AsInt16()
 		{
-			return (short)boxedValue;
+			return (short)rawValue;
 		}
 
 		/// <summary>
@@ -357,22 +357,22 @@ public partial class InstructionEmitter
 		/// </summary>
 		public override byte AsByte()
 		{
-			return (byte)boxedValue;
+			return (byte)rawValue;
 		}
 
 		public override long AsInt64()
 		{
-			return boxedValue;
+			return rawValue;
 		}
 
 		public override ushort AsUInt16()
 		{
-			return boxedValue;
+			return rawValue;
 		}
 
 		public override object GetValue()
 		{
-			return boxedValue;
+			return rawValue;
 		}
 
 		/// <summary>
@@ -380,27 +380,27 @@ public partial class InstructionEmitter
 		/// </summary>
 		public override sbyte AsSByte()
 		{
-			return (sbyte)boxedValue;
+			return (sbyte)rawValue;
 		}
 
 		public override int AsInt32()
 		{
-			return boxedValue;
+			return rawValue;
 		}
 
 		public override char AsChar()
 		{
-			return (char)boxedValue;
+			return (char)rawValue;
 		}
 
 		public override uint AsUInt32()
 		{
-			return boxedValue;
+			return rawValue;
 		}
 
 		public override ulong AsUInt64()
 		{
-			return boxedValue;
+			return rawValue;
 		}
 
 		public override void SetValue(object value)
@@ -408,26 +408,26 @@ public partial class InstructionEmitter
 			Operand operand = value as Operand;
 			if (operand != null)
 			{
-				boxedValue = operand.AsUInt16();
+				rawValue = operand.AsUInt16();
 			}
 			else
 			{
 				// Throws OverflowException outside 0 to 65535, e.g. for -1 or 70000.
-				boxedValue = System.Convert.ToUInt16(value);
+				rawValue = System.Convert.ToUInt16(value);
 			}
 		}
 
 		/// <summary>
-		/// The copy is an IntValue, not a ShortValue2.
+		/// The copy is an IntValue, not a UShortValue.
 		/// </summary>
 		public override Operand Clone()
 		{
-			return new IntValue(boxedValue);
+			return new IntValue(rawValue);
 		}
 
-		public ShortValue2(ushort value)
+		public UShortValue(ushort value)
 		{
-			boxedValue = value;
+			rawValue = value;
 		}
 	}
 
@@ -445,10 +445,10 @@ public partial class InstructionEmitter
 			}
 		}
 
-		private PinnedHandleOwner(object obj, GCHandle discard)
+		private PinnedHandleOwner(object obj, GCHandle handle)
 			: base(obj)
 		{
-			handle = discard;
+			this.handle = handle;
 		}
 	}
 }

@@ -29,10 +29,10 @@ public partial class InstructionEmitter
         private class MethodCacheEntry { }
     }
 
-    private sealed partial class OperandPair
+    private sealed partial class ArrayElementAccessor
     {
         private Array array;
-        private int elementCount;
+        private int elementIndex;
         private static ConcurrentDictionary<Type, ElementCache> delegateCache;
     }
 
@@ -113,11 +113,11 @@ public partial class InstructionEmitter
         public override Operand Clone() => new IntValue(rawValue ? 1 : 0);
     }
 
-    private sealed class SignedByteReader : NumericValue
+    private sealed class UIntValue : NumericValue
     {
         private uint rawValue;
 
-        public SignedByteReader(uint value) => rawValue = value;
+        public UIntValue(uint value) => rawValue = value;
 
         public override object GetValue() => rawValue;
         public override Operand Clone() => new IntValue((int)rawValue);
@@ -156,15 +156,15 @@ public partial class InstructionEmitter
         public override Operand Clone() => new DoubleValue(rawValue);
     }
 
-    private sealed class OperandFactory : NumericValue
+    private sealed class NativeIntValue : NumericValue
     {
         private nint rawValue;
 
-        public OperandFactory(nint value) => rawValue = value;
+        public NativeIntValue(nint value) => rawValue = value;
 
         public override long AsInt64() => rawValue;
         public override object GetValue() => rawValue;
-        public override Operand Clone() => new OperandFactory(rawValue);
+        public override Operand Clone() => new NativeIntValue(rawValue);
     }
 
     private sealed class NativeUIntValue : NumericValue

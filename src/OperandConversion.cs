@@ -53,11 +53,11 @@ public partial class InstructionEmitter
                 case TypeCode.Int16:
                     return new ShortValue(AsInt16());
                 case TypeCode.UInt16:
-                    return new ShortValue2(AsUInt16());
+                    return new UShortValue(AsUInt16());
                 case TypeCode.Int32:
                     return new IntValue(AsInt32());
                 case TypeCode.UInt32:
-                    return new SignedByteReader(AsUInt32());
+                    return new UIntValue(AsUInt32());
                 case TypeCode.Int64:
                     return new LongValue(AsInt64());
                 case TypeCode.UInt64:
@@ -75,7 +75,7 @@ public partial class InstructionEmitter
             /* Pointer-like primitives (nint / nuint)                 */
             /* ----------------------------------------------------- */
             if (target == typeof(nint))
-                return new OperandFactory(AsNativeInt());
+                return new NativeIntValue(AsNativeInt());
             // nint and nuint are value types, so they must be tested before the struct branch
             // below.
             if (target == typeof(nuint))
@@ -96,7 +96,7 @@ public partial class InstructionEmitter
             /* Unmanaged pointers                                    */
             /* ----------------------------------------------------- */
             if (target.IsPointer)
-                return new OperandFactory(AsNativeInt());
+                return new NativeIntValue(AsNativeInt());
 
             // Any managed object (including strings)
             return new ObjectValue(GetValue());
@@ -109,7 +109,7 @@ public partial class InstructionEmitter
         public virtual short AsInt16() => Convert.ToInt16(GetValue());
         public virtual char AsChar() => Convert.ToChar(GetValue());
         public virtual long AsInt64() => Convert.ToInt64(GetValue());
-        public virtual Operand CreateUnsupported() => throw new InvalidOperationException();
+        public virtual Operand CreateSnapshot() => throw new InvalidOperationException();
         public virtual void Reset() { }
         public virtual double AsDouble() => Convert.ToDouble(GetValue());
         public virtual bool CanConvert() => false;
@@ -229,7 +229,7 @@ public partial class InstructionEmitter
             {
                 MethodBase method = boxedValue as MethodBase;
                 if (method != null)
-                    return new OperandFactory(method.MethodHandle.GetFunctionPointer());
+                    return new NativeIntValue(method.MethodHandle.GetFunctionPointer());
             }
             return CreateWrapper(boxedValue, target);
         }
