@@ -5,12 +5,12 @@ using System.IO;
 public partial class InstructionEmitter
 {
     private CodeReader source;
-    private OperandStack channel;
+    private OperandStack stack;
 
     public InstructionEmitter(byte[] code, params object[] arguments)
     {
         source = new CodeReader(code);
-        channel = new OperandStack(Array.ConvertAll(arguments,
+        stack = new OperandStack(Array.ConvertAll(arguments,
             argument => Operand.CreateWrapper(argument, argument == null ? typeof(object) : argument.GetType())));
     }
 
@@ -18,36 +18,36 @@ public partial class InstructionEmitter
     {
         while (!source.AtEnd)
         {
-            byte opcode = source.ReadByte3();
+            byte opcode = source.ReadByte();
             if (opcode == 0x20)
-                PushIntConstant3();
+                PushInt32Constant();
             else if (opcode == 0x1F)
-                PushByteConstant2();
-            else if (opcode == 0xFE && source.ReadByte3() == 0x09)
-                PopShortOperand();
+                PushByteConstant();
+            else if (opcode == 0xFE && source.ReadByte() == 0x09)
+                LoadArgument();
             else
                 throw new InvalidProgramException();
         }
-        return channel.Fetch().ConvertTo(returnType).GetValue();
+        return stack.Pop().ConvertTo(returnType).GetValue();
     }
 
-    private void PushIntConstant3()
+    private void PushInt32Constant()
     {
-        int value = source.ReadBlockInt32();
-        channel.Store(new IntValue(value));
+        int value = source.ReadInt32();
+        stack.Push(new IntValue(value));
     }
-    private void PushByteConstant2()
+    private void PushByteConstant()
     {
-        byte value = source.ReadByte3();
-        channel.Store(new ByteValue(value));
+        byte value = source.ReadByte();
+        stack.Push(new ByteValue(value));
     }
-    private void PopShortOperand()
+    private void LoadArgument()
     {
-        channel.Fetch();
-        short index = source.ReadShortChunk();
-        Operand operand = channel.GetItem(index);
+        stack.Pop();
+        short index = source.ReadInt16();
+        Operand operand = stack.GetItem(index);
         // Pushes a copy of the stored operand rather than the stored instance itself.
-        channel.Store(operand.Clone());
+        stack.Push(operand.Clone());
     }
 
     // Operands are little-endian, as CIL stores them.
@@ -56,9 +56,6 @@ public partial class InstructionEmitter
         public CodeReader(byte[] code) : base(new MemoryStream(code)) { }
 
         public bool AtEnd => BaseStream.Position == BaseStream.Length;
-        public int ReadBlockInt32() => ReadInt32();
-        public byte ReadByte3() => ReadByte();
-        public short ReadShortChunk() => ReadInt16();
     }
 
     // The evaluation stack, and the stored items (the arguments) that a load copies from.
@@ -69,8 +66,8 @@ public partial class InstructionEmitter
 
         public OperandStack(Operand[] items) => this.items = items;
 
-        public void Store(Operand operand) => stack.Push(operand);
-        public Operand Fetch() => stack.Pop();
+        public void Push(Operand operand) => stack.Push(operand);
+        public Operand Pop() => stack.Pop();
         public Operand GetItem(short index) => items[index];
     }
 }
