@@ -279,13 +279,10 @@ public partial class InstructionEmitter
 			return new PointerAccessor(targetType, pointer);
 		}
 
-		public PointerAccessor(object objectToPin, IntPtr addrOf)
+		public PointerAccessor(Type type, IntPtr address)
 		{
-			// objectToPin must be a Type; anything else throws InvalidCastException here.
-			object obj = (Type)objectToPin;
-
-			targetType = (Type)obj;
-			pointer = addrOf;
+			targetType = type;
+			pointer = address;
 		}
 
 		internal unsafe delegate void PointerOperation(void* source, void* destination);

@@ -79,10 +79,7 @@ public partial class InstructionEmitter
             // nint and nuint are value types, so they must be tested before the struct branch
             // below.
             if (target == typeof(nuint))
-            {
-                nint pointer = AsNativeInt();
-                return new NativeUIntValue((UIntPtr)((IntPtr)pointer).ToPointer());
-            }
+                return new NativeUIntValue((nuint)AsNativeInt());
             if (target == typeof(MemoryBarrierWrapper))
                 return new MemoryBarrierWrapper(this);
 
