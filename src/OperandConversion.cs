@@ -13,7 +13,7 @@ public partial class InstructionEmitter
         /* ----------------------------------------------------------- */
         /* Returns a *new* Operand that holds the value as the *target* type */
         /* ----------------------------------------------------------- */
-        public virtual unsafe Operand ConvertTo(Type target)
+        public virtual Operand ConvertTo(Type target)
         {
             // The operand's value is taken as an address, and the accessor reaches the element
             // type through it. Only operands that override AsNativeInt can become by-refs, because
